@@ -1,0 +1,41 @@
+using System;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace LorraVel.AI
+{
+    internal static partial class WD
+    {
+        private static object App { get { return Connect.App; } }
+
+        private static object Doc()
+        {
+            object d = null;
+            // If reading ActiveDocument throws, as when no document is open, that is treated as
+            // null and a new document is added.
+            try { d = ((dynamic)App).ActiveDocument; } catch { }
+            return d != null ? d : ((dynamic)App).Documents.Add();
+        }
+        private static void SetStyle(dynamic rng, string style)
+        {
+            if (string.IsNullOrEmpty(style)) return;
+            int bi;
+            // Names found in Builtin are set by numeric id; any other name is passed through as
+            // given.
+            if (Builtin.TryGetValue(style.Trim(), out bi)) rng.Style = bi;
+            else rng.Style = style;
+        }
+        private static string Text(dynamic rng) { return ((string)rng.Text ?? "").TrimEnd('\r', '\u0007' /* cell markers */); }
+        private static object Para(dynamic doc, int i)
+        {
+            int n = (int)doc.Paragraphs.Count;
+            if (i < 0 || i >= n)
+                throw new Exception("paragraph index " + i + " does not exist (0-" + (n - 1) + "). Read the document again.");
+            // Callers pass a zero-based index, but the Paragraphs collection is one-based, so i=0
+            // reads Paragraphs[1].
+            return doc.Paragraphs[i + 1];
+        }
+    }
+}
