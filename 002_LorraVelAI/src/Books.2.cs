@@ -10,14 +10,8 @@ namespace LorraVel.AI
     // Describes the open Excel workbooks and, optionally, the workbook files in a folder.
     // It stays cheap on purpose: per .xlsx it reads the zip's workbook metadata plus a
     // dimension probe rather than parsing cells.
-    static class Books
+    static partial class Books
     {
-        static readonly string[] Patterns = { "*.xlsx", "*.xlsm", "*.xls", "*.csv" };
-
-        static dynamic App => Api.App;
-
-        static readonly Dictionary<string, object> opened = new Dictionary<string, object>();
-
         public static object List(Dictionary<string, object> a)
         {
             var open = new List<object>();

@@ -93,7 +93,7 @@ namespace LorraVel.AI
                 if (v.Length > 0) WriteOperatorKey(v);
             }
         }
-        static string OperatorConfig { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorraVel Operator", "config.json"); } }
+        internal static string OperatorConfig { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorraVel Operator", "config.json"); } }
         static string OperatorKey()
         {
             try { if (File.Exists(OperatorConfig)) return (Json.Str(Json.Obj(File.ReadAllText(OperatorConfig)), "licence_key") ?? "").Trim(); } catch { }

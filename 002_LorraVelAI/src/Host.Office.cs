@@ -20,7 +20,7 @@ namespace LorraVel.AI
     [Guid("6E2B1D4A-7C38-4F5E-9A61-3B0C8D2F7A19")]
     public class Connect : IDTExtensibility2, IRibbonExtensibility
     {
-        internal static object App;
+        internal static dynamic App;
         internal static string Host = "";
         AiPanel panel;
 

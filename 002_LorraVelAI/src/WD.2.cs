@@ -10,7 +10,7 @@ namespace LorraVel.AI
         /// locations fall back to the document end. Only "replace_paragraph" sets toDelete, and the
         /// caller removes that range.
         /// </summary>
-        private static object Point(dynamic doc, Dictionary<string, object> a, out object toDelete)
+        private static dynamic Point(dynamic doc, Dictionary<string, object> a, out object toDelete)
         {
             toDelete = null;
             string location = Json.Str(a, "location") ?? "end";

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
@@ -8,9 +9,9 @@ namespace LorraVel.AI
 {
     internal static partial class WD
     {
-        private static object App { get { return Connect.App; } }
+        private static dynamic App { get { return Connect.App; } }
 
-        private static object Doc()
+        private static dynamic Doc()
         {
             object d = null;
             // If reading ActiveDocument throws, as when no document is open, that is treated as
@@ -18,6 +19,15 @@ namespace LorraVel.AI
             try { d = ((dynamic)App).ActiveDocument; } catch { }
             return d != null ? d : ((dynamic)App).Documents.Add();
         }
+        // Word's built-in styles by name, with the WdBuiltinStyle ids that set them in any language.
+        private static readonly Dictionary<string, int> Builtin = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Normal", -1 }, { "Heading 1", -2 }, { "Heading 2", -3 }, { "Heading 3", -4 }, { "Heading 4", -5 },
+            { "Heading 5", -6 }, { "Heading 6", -7 }, { "Heading 7", -8 }, { "Heading 8", -9 }, { "Heading 9", -10 },
+            { "Caption", -35 }, { "List Bullet", -49 }, { "List Number", -50 }, { "Title", -63 }, { "Body Text", -67 },
+            { "Subtitle", -75 }, { "Strong", -88 }, { "Emphasis", -89 }, { "No Spacing", -158 }, { "List Paragraph", -180 },
+            { "Quote", -181 }, { "Intense Quote", -182 }
+        };
         private static void SetStyle(dynamic rng, string style)
         {
             if (string.IsNullOrEmpty(style)) return;

@@ -1,0 +1,59 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace LorraVel.AI {
+    // The conversation: one message under the other, each styled by who speaks, with its
+    // action buttons underneath.
+    internal class ChatView : Panel {
+        public enum Kind { User, Ai, Step, Note, Error }
+
+        public ChatView() {
+            AutoScroll = true;
+            BackColor = UI.Bg;
+            Resize += (s, e) => Relayout();
+        }
+
+        public void Add(Kind kind, string text, params Control[] actions) {
+            var msg = new Label {
+                Text = text ?? "",
+                AutoSize = true,
+                Padding = kind == Kind.Step ? new Padding(2) : new Padding(10, 7, 10, 7),
+                Font = kind == Kind.Step ? UI.F(8.5f) : kind == Kind.Note ? UI.F(9f, FontStyle.Italic) : UI.F(9.5f),
+                ForeColor = kind == Kind.Error ? UI.Warn : kind == Kind.Step || kind == Kind.Note ? UI.Muted : UI.Ink,
+                BackColor = kind == Kind.User ? UI.Soft : kind == Kind.Ai ? Color.White : kind == Kind.Error ? UI.WarnBg : UI.Bg,
+                UseMnemonic = false,
+                Tag = kind
+            };
+            Controls.Add(msg);
+            Control last = msg;
+            if (actions != null && actions.Length > 0) {
+                var row = new FlowLayoutPanel { AutoSize = true, WrapContents = true, BackColor = UI.Bg };
+                row.Controls.AddRange(actions);
+                Controls.Add(row);
+                last = row;
+            }
+            Relayout();
+            ScrollControlIntoView(last);
+        }
+
+        public void Clear() {
+            foreach (Control c in Controls) c.Dispose();
+            Controls.Clear();
+            AutoScrollPosition = Point.Empty;
+        }
+
+        // Lays the messages out top to bottom at the current width; the user's own turns sit
+        // on the right.
+        void Relayout() {
+            int width = Math.Max(120, ClientSize.Width - 24);
+            int y = 8 + AutoScrollPosition.Y;
+            foreach (Control c in Controls) {
+                c.MaximumSize = new Size(c is Label && (Kind)c.Tag != Kind.Step ? width - 30 : width, 0);
+                bool mine = c is Label && (Kind)c.Tag == Kind.User;
+                c.Location = new Point(mine ? ClientSize.Width - 12 - c.Width : 10, y);
+                y += c.Height + (c is Label && (Kind)c.Tag == Kind.Step ? 2 : 8);
+            }
+        }
+    }
+}
