@@ -17,7 +17,6 @@ namespace LorraVel.AI {
         public void Add(Kind kind, string text, params Control[] actions) {
             var msg = new Label {
                 Text = text ?? "",
-                AutoSize = true,
                 Padding = kind == Kind.Step ? new Padding(2) : new Padding(10, 7, 10, 7),
                 Font = kind == Kind.Step ? UI.F(8.5f) : kind == Kind.Note ? UI.F(9f, FontStyle.Italic) : UI.F(9.5f),
                 ForeColor = kind == Kind.Error ? UI.Warn : kind == Kind.Step || kind == Kind.Note ? UI.Muted : UI.Ink,
@@ -49,11 +48,18 @@ namespace LorraVel.AI {
             int width = Math.Max(120, ClientSize.Width - 24);
             int y = 8 + AutoScrollPosition.Y;
             foreach (Control c in Controls) {
-                c.MaximumSize = new Size(c is Label && (Kind)c.Tag != Kind.Step ? width - 30 : width, 0);
-                bool mine = c is Label && (Kind)c.Tag == Kind.User;
+                var label = c as Label;
+                if (label != null) Wrap(label, (Kind)c.Tag != Kind.Step ? width - 30 : width);
+                bool mine = label != null && (Kind)c.Tag == Kind.User;
                 c.Location = new Point(mine ? ClientSize.Width - 12 - c.Width : 10, y);
-                y += c.Height + (c is Label && (Kind)c.Tag == Kind.Step ? 2 : 8);
+                y += c.Height + (label != null && (Kind)c.Tag == Kind.Step ? 2 : 8);
             }
+        }
+
+        // Sizes a label to its text wrapped at most width wide.
+        internal static void Wrap(Label l, int width) {
+            var size = TextRenderer.MeasureText(l.Text, l.Font, new Size(width - l.Padding.Horizontal, 0), TextFormatFlags.WordBreak);
+            l.Size = new Size(Math.Min(width, size.Width + l.Padding.Horizontal + 2), size.Height + l.Padding.Vertical);
         }
     }
 }

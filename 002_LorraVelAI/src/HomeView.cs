@@ -12,7 +12,7 @@ namespace LorraVel.AI {
         public HomeView(string text) {
             AutoScroll = true;
             BackColor = UI.Bg;
-            greeting = new Label { Text = text, AutoSize = true, ForeColor = UI.Navy, Font = UI.F(10f, FontStyle.Bold), BackColor = UI.Bg };
+            greeting = new Label { Text = text, ForeColor = UI.Navy, Font = UI.F(10f, FontStyle.Bold), BackColor = UI.Bg };
             Controls.Add(greeting);
             Resize += (s, e) => Relayout();
         }
@@ -28,7 +28,7 @@ namespace LorraVel.AI {
         public void Relayout() {
             int width = Math.Max(160, ClientSize.Width - 20);
             int y = 10 + AutoScrollPosition.Y;
-            greeting.MaximumSize = new Size(width, 0);
+            ChatView.Wrap(greeting, width);
             greeting.Location = new Point(10, y);
             y += greeting.Height + 10;
             foreach (var c in cards) {
@@ -48,7 +48,7 @@ namespace LorraVel.AI {
             public Feature(string name, string about, Color[] cols) {
                 colours = cols;
                 title = new Label { Text = name, AutoSize = true, ForeColor = cols[0], Font = UI.F(11f, FontStyle.Bold), BackColor = Color.White };
-                text = new Label { Text = about, AutoSize = true, ForeColor = UI.Muted, Font = UI.F(9f), BackColor = Color.White };
+                text = new Label { Text = about, ForeColor = UI.Muted, Font = UI.F(9f), BackColor = Color.White };
                 Controls.Add(title);
                 Controls.Add(text);
             }
@@ -64,7 +64,7 @@ namespace LorraVel.AI {
             // The buttons wrap onto as many lines as the card's width needs.
             internal void Arrange() {
                 title.Location = new Point(14, 12);
-                text.MaximumSize = new Size(Width - 28, 0);
+                ChatView.Wrap(text, Width - 28);
                 text.Location = new Point(14, title.Bottom + 4);
                 int x = 14, y = text.Bottom + 10;
                 foreach (var b in buttons) {
