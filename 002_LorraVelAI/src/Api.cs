@@ -55,11 +55,11 @@ namespace LorraVel.AI
             {
                 var res = e.Response as HttpWebResponse;
                 if (res == null) throw new Exception("The LorraVel server could not be reached: " + e.Message);
-                string text;
+                string text, status = (int)res.StatusCode + " " + res.StatusDescription;
                 using (res) text = Read(res);
                 string error = null;
                 try { error = Json.Str(Json.Obj(text), "error"); } catch { }
-                throw new Exception(error ?? "The LorraVel server answered " + (int)res.StatusCode + " " + res.StatusDescription);
+                throw new Exception(error ?? "The LorraVel server answered " + status);
             }
         }
 

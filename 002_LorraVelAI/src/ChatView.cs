@@ -17,11 +17,10 @@ namespace LorraVel.AI {
         public void Add(Kind kind, string text, params Control[] actions) {
             var msg = new Label {
                 Text = text ?? "",
-                Padding = kind == Kind.Step ? new Padding(2) : new Padding(10, 7, 10, 7),
+                Padding = kind == Kind.Step ? new Padding(0) : new Padding(10, 7, 10, 7),
                 Font = kind == Kind.Step ? UI.F(8.5f) : kind == Kind.Note ? UI.F(9f, FontStyle.Italic) : UI.F(9.5f),
                 ForeColor = kind == Kind.Error ? UI.Warn : kind == Kind.Step || kind == Kind.Note ? UI.Muted : UI.Ink,
                 BackColor = kind == Kind.User ? UI.Soft : kind == Kind.Ai ? Color.White : kind == Kind.Error ? UI.WarnBg : UI.Bg,
-                UseMnemonic = false,
                 Tag = kind
             };
             Controls.Add(msg);
@@ -59,7 +58,8 @@ namespace LorraVel.AI {
         // Sizes a label to its text wrapped at most width wide.
         internal static void Wrap(Label l, int width) {
             var size = TextRenderer.MeasureText(l.Text, l.Font, new Size(width - l.Padding.Horizontal, 0), TextFormatFlags.WordBreak);
-            l.Size = new Size(Math.Min(width, size.Width + l.Padding.Horizontal + 2), size.Height + l.Padding.Vertical);
+            // Some room to spare: Mono draws no line that its glyphs (an emoji's fallback) overflow.
+            l.Size = new Size(Math.Min(width, size.Width + l.Padding.Horizontal + 8), size.Height + l.Padding.Vertical + 6);
         }
     }
 }
