@@ -26,7 +26,8 @@ namespace LorraVel.AI {
         }
 
         public void Relayout() {
-            int width = Math.Max(160, ClientSize.Width - 20);
+            // Room is kept for the scroll bar, so the cards never need a horizontal one.
+            int width = Math.Max(160, ClientSize.Width - 20 - (VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth));
             int y = 10 + AutoScrollPosition.Y;
             ChatView.Wrap(greeting, width);
             greeting.Location = new Point(10, y);

@@ -71,8 +71,8 @@ namespace Office
             var ui = XDocument.Parse(xml).Root;
             foreach (var g in ui.Descendants(ns + "group"))
             {
-                var box = new GroupBox { Text = (string)g.Attribute("label"), AutoSize = true, Height = 100 };
-                var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = true, MaximumSize = new Size(0, 80) };
+                var box = new GroupBox { Text = (string)g.Attribute("label"), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+                var flow = new FlowLayoutPanel { Location = new Point(4, 16), AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = true, MaximumSize = new Size(0, 66) };
                 box.Controls.Add(flow);
                 foreach (var e in g.Elements())
                 {

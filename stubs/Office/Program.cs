@@ -27,6 +27,13 @@ namespace Office
                     app = excel;
                     view = () => new SheetView(excel);
                     break;
+                case "word":
+                    var word = new Word.Application();
+                    foreach (var f in files) word.Documents.Open(f);
+                    if (files.Length == 0) word.Documents.Add();
+                    app = word;
+                    view = () => new DocumentView(word);
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Office.exe excel|word|outlook [files...]");
                     return 2;
