@@ -34,6 +34,12 @@ namespace Office
                     app = word;
                     view = () => new DocumentView(word);
                     break;
+                case "outlook":
+                    var outlook = new Outlook.Application();
+                    foreach (var f in files) outlook.Load(f);
+                    app = outlook;
+                    view = () => new MailView(outlook);
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Office.exe excel|word|outlook [files...]");
                     return 2;
