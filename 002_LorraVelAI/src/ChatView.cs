@@ -12,6 +12,8 @@ namespace LorraVel.AI {
             AutoScroll = true;
             BackColor = UI.Bg;
             Resize += (s, e) => Relayout();
+            // Messages added while the panel stood aside are scrolled to when it comes back.
+            VisibleChanged += (s, e) => { if (Visible && Controls.Count > 0) ScrollControlIntoView(Controls[Controls.Count - 1]); };
         }
 
         public void Add(Kind kind, string text, params Control[] actions) {
@@ -44,13 +46,15 @@ namespace LorraVel.AI {
         // Lays the messages out top to bottom at the current width; the user's own turns sit
         // on the right.
         void Relayout() {
-            int width = Math.Max(120, ClientSize.Width - 24);
+            // Room is kept for the scroll bar, so the messages never need a horizontal one.
+            int room = ClientSize.Width - (VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth);
+            int width = Math.Max(120, room - 24);
             int y = 8 + AutoScrollPosition.Y;
             foreach (Control c in Controls) {
                 var label = c as Label;
                 if (label != null) Wrap(label, (Kind)c.Tag != Kind.Step ? width - 30 : width);
                 bool mine = label != null && (Kind)c.Tag == Kind.User;
-                c.Location = new Point(mine ? ClientSize.Width - 12 - c.Width : 10, y);
+                c.Location = new Point(mine ? room - 12 - c.Width : 10, y);
                 y += c.Height + (label != null && (Kind)c.Tag == Kind.Step ? 2 : 8);
             }
         }
