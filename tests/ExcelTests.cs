@@ -80,6 +80,7 @@ namespace Tests
             Assert.Equal("[[\"Cement\",12.5]]", js.Serialize(r["values"]));
             // The reference workbook stays open, hidden and read-only, for the job, and the user's stays active.
             Assert.Equal(2, app.Workbooks.Count);
+            Assert.False(app.Workbooks.Cast<Excel.Workbook>().Last().Windows[1].Visible);
             Assert.Equal("Book1", app.ActiveWorkbook.Name);
             Assert.Single(L(Tool("list_workbooks", new { })["open_workbooks"]));
             Assert.Equal("ok", addin.EndJob());
@@ -111,12 +112,13 @@ namespace Tests
         {
             Book("a.xlsx", new object[] { "Item", "Qty" }, new object[] { "Cement", 10 }, new object[] { null, null }, new object[] { "Sand", 4 });
             Book("b.xlsx", new object[] { "Item", "Rate" }, new object[] { "Blocks", 2.5 });
+            File.WriteAllText(Path.Combine(dir, "c.csv"), "Item,Qty\nGravel,3\n");
             var r = Tool("combine_workbooks", new { folder = dir, mode = "stack" });
-            Assert.Equal(3, r["rows"]);
+            Assert.Equal(4, r["rows"]);
             Assert.Equal(new object[] { "Item", "Qty", "Rate" }, L(r["columns"]));
             var ws = app.ActiveWorkbook.Worksheets["Combined"];
             object[,] v = (object[,])ws.UsedRange.Value2;
-            Assert.Equal(new object[] { "Source file", "Item", "Qty", "Rate", "a", "Cement", 10.0, null, "a", "Sand", 4.0, null, "b", "Blocks", null, 2.5 }, v.Cast<object>());
+            Assert.Equal(new object[] { "Source file", "Item", "Qty", "Rate", "a", "Cement", 10.0, null, "a", "Sand", 4.0, null, "b", "Blocks", null, 2.5, "c", "Gravel", 3.0, null }, v.Cast<object>());
             Assert.True(ws.Range["A1", "D1"].Font.Bold);
             Assert.True(app.ActiveWindow.FreezePanes);
         }
@@ -143,6 +145,7 @@ namespace Tests
             Assert.True(addin.GetTpVisible(control));
             Assert.Equal("ok", addin.TpTest("price"));
             Assert.Contains(app.Workbooks.Cast<Excel.Workbook>(), w => w.Name == "TenderPricer.xlam");
+            Assert.Equal("Book1", app.ActiveWorkbook.Name);
             File.Delete(xlam);
         }
     }

@@ -91,7 +91,13 @@ namespace Office.Excel
                             if (ext != ".csv" && reader.VisibleState != "visible") ws.Visible = 0;
                             for (int r = 1; reader.Read(); r++)
                                 for (int c = 0; c < reader.FieldCount; c++)
-                                    ws.Set(r, c + 1, reader.GetValue(c));
+                                {
+                                    // Excel reads a number in a .csv file as a number.
+                                    object v = reader.GetValue(c);
+                                    double d;
+                                    if (ext == ".csv" && double.TryParse(v as string, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) v = d;
+                                    ws.Set(r, c + 1, v);
+                                }
                         } while (reader.NextResult());
                     }
                     catch (Exception e) when (!(e is COMException))
@@ -99,6 +105,8 @@ namespace Office.Excel
                         throw new COMException("Excel cannot open the file '" + wb.Name + "' because the file format or file extension is not valid.", unchecked((int)0x800A03EC));
                     }
                 }
+            // An add-in is open, but it never becomes the active workbook.
+            if (ext == ".xlam") { list.Add(wb); return wb; }
             return Opened(wb);
         }
 

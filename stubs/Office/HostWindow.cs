@@ -71,12 +71,12 @@ namespace Office
             var ui = XDocument.Parse(xml).Root;
             foreach (var g in ui.Descendants(ns + "group"))
             {
-                var box = new GroupBox { Text = (string)g.Attribute("label"), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
-                var flow = new FlowLayoutPanel { Location = new Point(4, 16), AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = true, MaximumSize = new Size(0, 66) };
-                box.Controls.Add(flow);
+                var box = new GroupBox { Text = (string)g.Attribute("label"), Height = 96 };
+                // Buttons stand two to a column, as small ribbon buttons do.
+                int x = 6, row = 0, width = 0;
                 foreach (var e in g.Elements())
                 {
-                    var b = new Button { AutoSize = true, FlatStyle = FlatStyle.System };
+                    var b = new Button { FlatStyle = FlatStyle.System };
                     string id = (string)e.Attribute("id");
                     if (e.Name == ns + "menu")
                     {
@@ -98,10 +98,15 @@ namespace Office
                         b.Text = Label(e);
                     }
                     b.Name = id;
+                    b.Size = new Size(TextRenderer.MeasureText(b.Text, b.Font).Width + 20, 28);
+                    b.Location = new Point(x, 20 + row * 32);
+                    width = Math.Max(width, b.Width);
+                    if (++row == 2) { x += width + 4; row = 0; width = 0; }
                     controls[id] = b;
                     elements[id] = e;
-                    flow.Controls.Add(b);
+                    box.Controls.Add(b);
                 }
+                box.Width = x + width + 6;
                 string visible = (string)g.Attribute("getVisible");
                 if (visible != null) box.Visible = (bool)Call(visible, g);
                 Controls.Add(box);
