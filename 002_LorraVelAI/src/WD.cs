@@ -19,6 +19,7 @@ namespace LorraVel.AI
             try { d = ((dynamic)App).ActiveDocument; } catch { }
             return d != null ? d : ((dynamic)App).Documents.Add();
         }
+
         // Word's built-in styles by name, with the WdBuiltinStyle ids that set them in any language.
         private static readonly Dictionary<string, int> Builtin = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {

@@ -2,7 +2,6 @@
 // only the members that the LorraVel AI add-in calls. Its messages are read from .eml files with
 // MimeKit; replies and new emails are unsent items that open in a compose window.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;

@@ -415,7 +415,6 @@ namespace Office.Word
     {
         readonly Document doc;
         internal Tables(Document doc) { this.doc = doc; }
-        public int Count { get { return doc.TableList.Count; } }
         public IEnumerator GetEnumerator() { return doc.TableList.OrderBy(t => t.Span.Start).ToList().GetEnumerator(); }
 
         /// <summary>A table at the range's start: each cell a paragraph ending in "\r\a".</summary>
