@@ -6,7 +6,7 @@ namespace LorraVel.AI
 {
     internal static partial class WD
     {
-        private static object End(dynamic doc)
+        private static dynamic End(dynamic doc)
         {
             var paragraph = doc.Paragraphs.Last;
             if (Text(paragraph.Range).Length > 0)

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -43,7 +42,7 @@ namespace Office
             Array custom = new object[0];
             var inst = new AddIn();
             addin.OnConnection(app, 0, inst, ref custom);
-            ribbon.Build(addin.GetCustomUI(host == "outlook" ? "Microsoft.Outlook.Explorer" : "Microsoft." + host + ".Workbook"));
+            ribbon.Build(addin.GetCustomUI(host == "outlook" ? "Microsoft.Outlook.Explorer" : host == "word" ? "Microsoft.Word.Document" : "Microsoft.Excel.Workbook"));
             addin.OnStartupComplete(ref custom);
         }
     }
