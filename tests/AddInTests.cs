@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -63,6 +64,44 @@ namespace Tests
                 Assert.Equal("ok", addin.PanelPreview(host, png, 450, 800));
                 Assert.True(new FileInfo(png).Length > 1000);
             }
+        }
+
+        [Fact]
+        public void ChatEndsAtTheNewestMessageAfterStandingAside()
+        {
+            using (var form = new Form { Size = new Size(400, 500) })
+            {
+                var chat = new ChatView { Dock = DockStyle.Fill };
+                form.Controls.Add(chat);
+                form.Show();
+                for (int i = 0; i < 12; i++) chat.Add(ChatView.Kind.Ai, "Message " + i + ", long enough to wrap onto a second line in the panel.");
+                form.Hide();
+                for (int i = 0; i < 6; i++) chat.Add(ChatView.Kind.Step, "•  step " + i);
+                form.Show();
+                Control last = chat.Controls[chat.Controls.Count - 1];
+                Assert.Equal(chat.ClientSize.Height, last.Bottom);
+                Assert.Equal(chat.DisplayRectangle.Bottom, last.Bottom);
+            }
+        }
+
+        [Fact]
+        public void StartScreenFitsAgainAfterNewJob()
+        {
+            string was = Connect.Host;
+            Connect.Host = "excel";
+            try
+            {
+                using (var panel = new AiPanel { Size = new Size(450, 700) })
+                {
+                    var home = (HomeView)typeof(AiPanel).GetField("home", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel);
+                    panel.Show();
+                    typeof(AiPanel).GetMethod("ShowHome", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, new object[] { false });
+                    panel.StartNewJob();
+                    Assert.True(home.VerticalScroll.Visible);
+                    Assert.False(home.HorizontalScroll.Visible);
+                }
+            }
+            finally { Connect.Host = was; }
         }
 
         [Fact]

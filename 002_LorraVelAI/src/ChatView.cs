@@ -12,8 +12,10 @@ namespace LorraVel.AI {
             AutoScroll = true;
             BackColor = UI.Bg;
             Resize += (s, e) => Relayout();
-            // Messages added while the panel stood aside are scrolled to when it comes back.
-            VisibleChanged += (s, e) => { if (Visible && Controls.Count > 0) ScrollControlIntoView(Controls[Controls.Count - 1]); };
+            // Messages added while the panel stood aside are scrolled to when it comes back. Mono
+            // keeps the scroll bar's value from before, so it is set back to the top and the scroll
+            // range is worked out again first.
+            VisibleChanged += (s, e) => { if (Visible && Controls.Count > 0) { VerticalScroll.Value = 0; PerformLayout(); ScrollControlIntoView(Controls[Controls.Count - 1]); } };
         }
 
         public void Add(Kind kind, string text, params Control[] actions) {

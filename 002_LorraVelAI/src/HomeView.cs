@@ -26,8 +26,9 @@ namespace LorraVel.AI {
         }
 
         public void Relayout() {
-            // Room is kept for the scroll bar, so the cards never need a horizontal one.
-            int width = Math.Max(160, ClientSize.Width - 20 - (VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth));
+            // Room is kept for the scroll bar, so the cards never need a horizontal one. The view's
+            // own width is used: Mono's ClientSize still counts the scroll bar while it is shown.
+            int width = Math.Max(160, Width - 20 - SystemInformation.VerticalScrollBarWidth);
             int y = 10 + AutoScrollPosition.Y;
             ChatView.Wrap(greeting, width);
             greeting.Location = new Point(10, y);

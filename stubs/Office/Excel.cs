@@ -107,6 +107,8 @@ namespace Office.Excel
                 }
             // An add-in is open, but it never becomes the active workbook.
             if (ext == ".xlam") { list.Add(wb); return wb; }
+            // Each sheet read became the active one; Excel opens the workbook on its first.
+            wb.ActiveSheet = null;
             return Opened(wb);
         }
 
