@@ -85,6 +85,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ChatNeedsNoHorizontalScrollBar()
+        {
+            using (var form = new Form { Size = new Size(400, 500) })
+            {
+                var chat = new ChatView { Dock = DockStyle.Fill };
+                form.Controls.Add(chat);
+                form.Show();
+                for (int i = 0; i < 10; i++) chat.Add(ChatView.Kind.User, "Question " + i + ", long enough to wrap onto a second line in the panel.");
+                Assert.True(chat.VerticalScroll.Visible);
+                form.Width = 500;
+                Assert.False(chat.HorizontalScroll.Visible);
+            }
+        }
+
+        [Fact]
         public void StartScreenFitsAgainAfterNewJob()
         {
             string was = Connect.Host;

@@ -48,8 +48,9 @@ namespace LorraVel.AI {
         // Lays the messages out top to bottom at the current width; the user's own turns sit
         // on the right.
         void Relayout() {
-            // Room is kept for the scroll bar, so the messages never need a horizontal one.
-            int room = ClientSize.Width - (VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth);
+            // Room is kept for the scroll bar, so the messages never need a horizontal one. The view's
+            // own width is used: Mono's ClientSize still counts the scroll bar while it is shown.
+            int room = Width - SystemInformation.VerticalScrollBarWidth;
             int width = Math.Max(120, room - 24);
             int y = 8 + AutoScrollPosition.Y;
             foreach (Control c in Controls) {
