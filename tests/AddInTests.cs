@@ -123,8 +123,8 @@ namespace Tests
         public void ReferenceDocumentsRead()
         {
             string dir = Files.Dir();
-            string docx = addin.DocTest(Files.Docx(Path.Combine(dir, "letter.docx"), "Dear Sir", "Item|Rate"));
-            Assert.Equal("read (1k characters) | <reference_document name=\"letter.docx\">\nDear Sir\nItem | Rate |\n</reference_document>", docx);
+            string docx = addin.DocTest(Files.Docx(Path.Combine(dir, "letter.docx"), "Dear Sir", "Item|Rate", "Sand|", "|12.5"));
+            Assert.Equal("read (1k characters) | <reference_document name=\"letter.docx\">\nDear Sir\nItem | Rate\nSand | \n | 12.5\n</reference_document>", docx);
             string xlsx = Files.Xlsx(Path.Combine(dir, "prices.xlsx"), ("Prices", new[] { new object[] { "Item", "Rate" }, new object[] { "Cement", 12.5 } }), ("Notes", new[] { new object[] { "x" } }));
             Assert.Contains("=== Sheet: Prices ===\nA1=Item\tB1=Rate\nA2=Cement\tB2=12.5\n=== Sheet: Notes ===\nA1=x", addin.DocTest(xlsx));
             File.WriteAllText(Path.Combine(dir, "spec.txt"), "Blocks: 150 mm");

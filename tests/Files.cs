@@ -27,14 +27,14 @@ namespace Tests
                     using (var w = new StreamWriter(z.CreateEntry(p.Key).Open(), new UTF8Encoding(false))) w.Write(p.Value);
         }
 
-        /// <summary>A .docx whose paragraphs are the lines given; a line with '|' is a table row.</summary>
+        /// <summary>A .docx whose paragraphs are the lines given; a line with '|' is a table row, and consecutive rows make one table.</summary>
         public static string Docx(string path, params string[] lines)
         {
             const string w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
             Func<string, string> para = t => "<w:p><w:r><w:t>" + t + "</w:t></w:r></w:p>";
             string body = string.Concat(lines.Select(l => l.Contains("|")
                 ? "<w:tbl><w:tr>" + string.Concat(l.Split('|').Select(c => "<w:tc>" + para(c) + "</w:tc>")) + "</w:tr></w:tbl>"
-                : para(l)));
+                : para(l))).Replace("</w:tbl><w:tbl>", "");
             Zip(path, new Dictionary<string, string> {
                 { "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"xml\" ContentType=\"application/xml\"/></Types>" },
                 { "word/document.xml", "<w:document xmlns:w=\"" + w + "\"><w:body>" + body + "</w:body></w:document>" } });

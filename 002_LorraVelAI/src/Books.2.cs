@@ -72,7 +72,8 @@ namespace LorraVel.AI
             {
                 // FileShare.ReadWrite lets this open a workbook that Excel currently holds open
                 // for editing.
-                using (var z = new ZipArchive(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), ZipArchiveMode.Read))
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var z = new ZipArchive(fs, ZipArchiveMode.Read))
                 {
                     XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
                     XNamespace rns = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";

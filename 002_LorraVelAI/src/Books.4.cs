@@ -239,8 +239,8 @@ namespace LorraVel.AI
             {
                 result["sheet"] = target == null ? "" : (string)target.Name;
                 // Row 1 holds the header and row points at the next free row, so 1 header plus 10
-                // data rows leaves row at 12 and reports 10.
-                result["rows"] = row - 2;
+                // data rows leaves row at 12 and reports 10; no header at all reports 0.
+                result["rows"] = Math.Max(0, row - 2);
                 result["columns"] = columns == null ? new List<string>() : columns;
             }
             // The list is capped at 60 entries, plus a text note giving how many more there are.

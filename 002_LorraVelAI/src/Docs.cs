@@ -137,7 +137,9 @@ namespace LorraVel.AI
 
         private static ZipArchive OpenZip(string path)
         {
-            return new ZipArchive(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), ZipArchiveMode.Read);
+            var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            try { return new ZipArchive(fs, ZipArchiveMode.Read); }
+            catch { fs.Dispose(); throw; }
         }
 
         public static string DocxText(string path)
@@ -160,12 +162,14 @@ namespace LorraVel.AI
                         else if (n.Name == w + "br") sb.Append('\n');
                     }
                     // A paragraph inside a table cell ends with a column separator instead of a
-                    // newline, so each table row stays on one line.
-                    sb.Append(p.Ancestors(w + "tc").Any() ? " | " : "\n");
+                    // newline, so each table row stays on one line; the row's last paragraph ends
+                    // that line.
+                    XElement tr = p.Ancestors(w + "tr").FirstOrDefault();
+                    sb.Append(tr != null && tr.Descendants(w + "p").Last() != p ? " | " : "\n");
                 }
-                // Runs of separators from empty cells or cell ends collapse to one, e.g. "a |  |
-                // b" becomes "a | b".
-                return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"(\s*\|\s*){2,}", " | ").Trim();
+                // Runs of separators from empty cells or cell ends collapse to one within a row,
+                // e.g. "a |  | b" becomes "a | b".
+                return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"([^\S\n]*\|[^\S\n]*){2,}", " | ").Trim();
             }
         }
 

@@ -99,14 +99,14 @@ namespace LorraVel.AI
             // A missing key takes priority over a low balance; either case skips the panel.
             if (RibbonBar.NoKey) { OnSettings(control); return; }
             if (RibbonBar.Low) { OnTopUp(control); return; }
-            try { Panel(); } catch { }
+            try { Panel(); } catch (Exception e) { MessageBox.Show("LorraVel AI could not open: " + e.Message, "LorraVel AI"); }
             RibbonBar.Refresh();
         }
         public void OnSettings(IRibbonControl control)
         {
             // The balance is refreshed after the dialog closes, because the key may have changed
             // there.
-            try { new SettingsForm().ShowDialog(); if (panel != null && !panel.IsDisposed) panel.RefreshBalance(); RibbonBar.Refresh(); }
+            try { using (var f = new SettingsForm()) f.ShowDialog(); if (panel != null && !panel.IsDisposed) panel.RefreshBalance(); RibbonBar.Refresh(); }
             catch (Exception e) { MessageBox.Show(e.Message, "LorraVel AI"); }
         }
         public void OnTopUp(IRibbonControl control)

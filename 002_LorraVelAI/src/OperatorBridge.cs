@@ -253,10 +253,17 @@ namespace LorraVel.AI
         /// </summary>
         public bool IsPaused { get { return pause.Text == "Resume"; } }
         /// <summary>
-        /// Fit resizes the button to its new caption but does not move it. A longer caption grows
-        /// toward the right, since Location stays fixed.
+        /// Fit resizes the button to its new caption; the buttons left of stop then move by the
+        /// change, so the pause button keeps its 6px gap before stop.
         /// </summary>
-        public void SetPaused(bool on) { pause.Text = on ? "Resume" : "Pause"; pause.Fit(); }
+        public void SetPaused(bool on)
+        {
+            int grow = -pause.Width;
+            pause.Text = on ? "Resume" : "Pause"; pause.Fit();
+            grow += pause.Width;
+            foreach (var p in new[] { pause, info, panel }) p.Left -= grow;
+            status.Width -= grow;
+        }
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -177,7 +177,7 @@ namespace LorraVel.AI {
                         "Open the AI panel for this email.")
                     + string.Concat(jobs.Select((j, i) => Btn("aqJob" + i, j[1],
                         false, "OnJob", j[1], j[4])))
-                    + Btn("aqTop", "Top up", false, "OnTopUp", "Top up your balance",
+                    + Btn("aqTop", "Top up", true, "OnTopUp", "Top up your balance",
                         "Add US$10 in the LorraVel shop.")
                     + "</group>";
                 return "<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\" "
