@@ -57,7 +57,7 @@ namespace LorraVel.AI
             foreach (var path in files)
             {
                 fi++;
-                try { App.StatusBar = "LorraVel AI: combining " + fi + " of " + files.Count + " · " + System.IO.Path.GetFileName(path); } catch { }
+                try { App.StatusBar = "LorraVel AI: combining " + fi + " of " + files.Count + " · " + Path.GetFileName(path); } catch { }
                 dynamic wb = null;
                 bool was = false;
                 try
@@ -65,7 +65,7 @@ namespace LorraVel.AI
                     App.ScreenUpdating = false;
                     try { wb = Find(path); was = false; } catch { throw; }
                     was = opened.ContainsKey(path);
-                    var stem = System.IO.Path.GetFileNameWithoutExtension(path);
+                    var stem = Path.GetFileNameWithoutExtension(path);
                     if (mode == "stack")
                     {
                         var sheet = SheetOf(wb, only);
@@ -147,7 +147,7 @@ namespace LorraVel.AI
                             row += block.Count;
                             rows = block.Count;
                         }
-                        done.Add(new Dictionary<string, object> { { "file", System.IO.Path.GetFileName(path) },
+                        done.Add(new Dictionary<string, object> { { "file", Path.GetFileName(path) },
                                                                   { "sheet", (string)sheet.Name }, { "rows", rows } });
                     }
                     else
@@ -171,13 +171,13 @@ namespace LorraVel.AI
                             copied.Name = safe;
                             names.Add(safe);
                         }
-                        done.Add(new Dictionary<string, object> { { "file", System.IO.Path.GetFileName(path) },
+                        done.Add(new Dictionary<string, object> { { "file", Path.GetFileName(path) },
                                                                   { "sheets", names } });
                     }
                 }
                 catch (Exception e)
                 {
-                    errs.Add(new Dictionary<string, object> { { "file", System.IO.Path.GetFileName(path) }, { "error", e.Message } });
+                    errs.Add(new Dictionary<string, object> { { "file", Path.GetFileName(path) }, { "error", e.Message } });
                 }
                 finally
                 {
@@ -193,7 +193,7 @@ namespace LorraVel.AI
                         {
                             // live mode: bring the combined result to the front
                             (mode == "stack" ? target : book.Worksheets[book.Worksheets.Count]).Activate();
-                            System.Threading.Thread.Sleep(60);
+                            Thread.Sleep(60);
                         }
                         catch { }
                     }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Win32;
-using System.Web.Script.Serialization;
 namespace LorraVel.AI {
  static partial class Books {
  static readonly string[] Patterns = { "*.xlsx", "*.xlsm", "*.xls", "*.xlsb", "*.csv" };

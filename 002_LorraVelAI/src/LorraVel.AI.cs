@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Permissions;
-using System.Security.Principal;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace LorraVel.AI
 {
@@ -44,7 +38,7 @@ static partial class WD
         int ali = al == "left" ? 0 : (al == "center" || al == "centre" || al == "centered" ? 1 : (al == "right" ? 2 : (al == "justify" || al == "justified" ? 3 : -1)));
         foreach (dynamic r in rs)
         {
-            if (Settings.Live) { try { r.Select(); doc.ActiveWindow.ScrollIntoView(r, true); App.ScreenRefresh(); } catch { } System.Threading.Thread.Sleep(120); }
+            if (Settings.Live) { try { r.Select(); doc.ActiveWindow.ScrollIntoView(r, true); App.ScreenRefresh(); } catch { } Thread.Sleep(120); }
             dynamic f = r.Font;
             if (Json.Has(a, "bold")) f.Bold = Json.Bool(a, "bold") ? 1 : 0;
             if (Json.Has(a, "italic")) f.Italic = Json.Bool(a, "italic") ? 1 : 0;

@@ -195,8 +195,8 @@ namespace LorraVel.AI {
         }
 
         // The pricing buttons: drawn on blue tiles.
-        private static readonly System.Collections.Generic.HashSet<string> TpPricing =
-            new System.Collections.Generic.HashSet<string>(new[] {
+        private static readonly HashSet<string> TpPricing =
+            new HashSet<string>(new[] {
                 "tpPrice", "tpMyBq", "tpPdf", "tpTemplate", "tpIfc", "tpModel", "tpExport"
             });
 
@@ -339,7 +339,7 @@ namespace LorraVel.AI {
 
         // ------------------------------------------------------ icons
 
-        private static readonly System.Collections.Generic.Dictionary<string, string> Glyphs = new System.Collections.Generic.Dictionary<string, string> {
+        private static readonly Dictionary<string, string> Glyphs = new Dictionary<string, string> {
             { "aqNew", "\uE710" }, { "aqFiles", "\uE8E5" }, { "aqFolder", "\uE8B7" },
             { "aqBal", "\uE8C7" }, { "aqKey", "\uE8D7" }, { "aqHelp", "\uE897" },
             { "aqTop", "\uE710" },
@@ -350,7 +350,7 @@ namespace LorraVel.AI {
         /// Must agree with the large flags passed to Btn and TpBtn, or an icon is drawn at the
         /// wrong size for its button. aqTop is handled separately in Icon.
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<string> Large = new System.Collections.Generic.HashSet<string> {
+        private static readonly HashSet<string> Large = new HashSet<string> {
            "aqAsk", "aqNew", "aqFiles", "aqFolder", "aqBal",
             "tpPrice", "tpScan", "opOpen"
         };

@@ -1,10 +1,6 @@
-using System;
-using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace LorraVel.AI {
     internal static partial class WD {

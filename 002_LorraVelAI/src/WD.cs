@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace LorraVel.AI
 {

@@ -1,7 +1,3 @@
-using System;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace LorraVel.AI
 {
     internal static partial class WD

@@ -1,6 +1,5 @@
 // Stand-in for Microsoft Office's Word: a plain view of the active document, a line for each
 // paragraph with its style, shown again whenever the stand-in Word changes.
-using System.Linq;
 using System.Windows.Forms;
 
 namespace Office

@@ -5,7 +5,6 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using LorraVel.AI;
 
 namespace Office
 {
