@@ -98,13 +98,13 @@ static class Setup
         };
         Application.Run(form);
 
-        string dir = Path.Combine(InstallDir(), "LorraVel-Operator.exe");
+        string exe = Path.Combine(InstallDir(), "LorraVel-Operator.exe");
         // A failed background run logs and restarts the existing Operator, if its exe is there,
         // instead of showing any dialog.
         if (code != 0 && background)
         {
             Log("background update failed, code " + code + ": " + String.Join(" | ", notes.ToArray()));
-            if (File.Exists(dir)) Start(dir, "--background");
+            if (File.Exists(exe)) Start(exe, "--background");
             return code;
         }
         if (code != 0)
@@ -119,7 +119,7 @@ static class Setup
             Log("background update: " + String.Join(" | ", notes.ToArray()));
             // After a successful background update the Operator is started only if no copy is
             // already running, so it never runs twice.
-            if (Process.GetProcessesByName("LorraVel-Operator").Length == 0) Start(dir, "--background");
+            if (Process.GetProcessesByName("LorraVel-Operator").Length == 0) Start(exe, "--background");
         }
         else if (update)
         {
@@ -128,7 +128,7 @@ static class Setup
                 + "'Give it a job', type the job and press Send. Its window no longer opens."
                 + (notes.Count > 0 ? "\n\n" + String.Join("\n\n", notes.ToArray()) : ""),
                 Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
-            Start(dir, "--background");
+            Start(exe, "--background");
         }
         else if (!silent)
         {
@@ -374,18 +374,18 @@ static class Setup
             if (!silent) notes.Add("- Tender Pricer was not installed: it works inside Microsoft Excel (2016 or later), which is not on this computer.");
             return;
         }
-        string installedOffice = null;
+        string installed = null;
         using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\TenderPricer"))
-        { if (k != null) installedOffice = k.GetValue("DisplayVersion") as string; }
+        { if (k != null) installed = k.GetValue("DisplayVersion") as string; }
         // An installed version that cannot be parsed is treated as out of date and gets
         // reinstalled.
-        if (installedOffice != null)
+        if (installed != null)
         {
             Version cur, req;
-            if (Version.TryParse(installedOffice, out cur) && Version.TryParse(want, out req) && cur >= req)
+            if (Version.TryParse(installed, out cur) && Version.TryParse(want, out req) && cur >= req)
             {
-                Log("Tender Pricer " + installedOffice + " already installed");
-                if (!silent) notes.Add("- Tender Pricer " + installedOffice + ": already up to date (Excel ribbon tab 'Tender Pricer').");
+                Log("Tender Pricer " + installed + " already installed");
+                if (!silent) notes.Add("- Tender Pricer " + installed + ": already up to date (Excel ribbon tab 'Tender Pricer').");
                 return;
             }
         }

@@ -291,7 +291,7 @@ namespace LorraVel.AI {
             docsTitle.AutoSize = true;
             docsTitle.Location = new Point(12, 8);
             docsTitle.BackColor = Color.White;
-            var hint2 = new Label { Text = "The AI reads these for your jobs: PDF, Word, Excel, text, pictures", ForeColor = UI.Muted, Font = UI.F(8f), AutoSize = true, Location = new Point(12, 26), BackColor = Color.White };
+            var docsHint = new Label { Text = "The AI reads these for your jobs: PDF, Word, Excel, text, pictures", ForeColor = UI.Muted, Font = UI.F(8f), AutoSize = true, Location = new Point(12, 26), BackColor = Color.White };
             var addFiles = new Pill("+ Files", false) { Anchor = AnchorStyles.Top | AnchorStyles.Right };
             var addFolder = new Pill("+ Folder", false) { Anchor = AnchorStyles.Top | AnchorStyles.Right };
             addFiles.Click += (s, e) => AddFiles();
@@ -300,7 +300,7 @@ namespace LorraVel.AI {
             docsFlow.AutoScroll = true;
             docsFlow.BackColor = Color.White;
             docsFlow.WrapContents = true;
-            docsCard.Controls.AddRange(new Control[] { docsTitle, hint2, addFiles, addFolder, docsFlow });
+            docsCard.Controls.AddRange(new Control[] { docsTitle, docsHint, addFiles, addFolder, docsFlow });
             docsCard.Resize += (s, e) => { addFolder.Left = docsCard.Width - addFolder.Width - 10; addFolder.Top = 8; addFiles.Left = addFolder.Left - addFiles.Width - 6; addFiles.Top = 8; docsFlow.Size = new Size(docsCard.Width - 20, docsCard.Height - 52); };
             var docsWrap = new Panel { Dock = DockStyle.Top, Height = 106, Padding = new Padding(10, 10, 10, 0), BackColor = UI.Bg };
             docsWrap.Controls.Add(docsCard);
@@ -360,7 +360,7 @@ namespace LorraVel.AI {
             inputCard.Controls.Add(stop);
             stop.Enabled = false;
             inputCard.Resize += (s, e) => { send.Left = inputCard.Width - send.Width - 10; send.Top = inputCard.Height - send.Height - 9; stop.Left = send.Left - stop.Width - 6; stop.Top = send.Top; };
-            var foot2 = new Panel { Dock = DockStyle.Bottom, Height = 34, BackColor = UI.Bg };
+            var optionsRow = new Panel { Dock = DockStyle.Bottom, Height = 34, BackColor = UI.Bg };
             model.DropDownStyle = ComboBoxStyle.DropDownList;
             model.FlatStyle = FlatStyle.Flat;
             model.Width = 170;
@@ -377,13 +377,13 @@ namespace LorraVel.AI {
             opTimer.Tick += (s, e) => OperatorTick();
             live.CheckedChanged += (s, e) => Settings.Live = live.Checked;
             fresh.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            foot2.Controls.AddRange(new Control[] { model, live, fresh });
-            foot2.Resize += (s, e) => { fresh.Left = foot2.Width - fresh.Width; fresh.Top = 5; };
+            optionsRow.Controls.AddRange(new Control[] { model, live, fresh });
+            optionsRow.Resize += (s, e) => { fresh.Left = optionsRow.Width - fresh.Width; fresh.Top = 5; };
             foot.Controls.Add(inputCard);
             foot.Controls.Add(status);
             foot.Controls.Add(ideas);
             foot.Controls.Add(modeRow);
-            foot.Controls.Add(foot2);
+            foot.Controls.Add(optionsRow);
             SetMode(false);
             lowBar.Dock = DockStyle.Top; lowBar.Height = 38; lowBar.BackColor = UI.WarnBg; lowBar.Visible = false;
             lowText.Location = new Point(12, 4); lowText.Size = new Size(300, 30); lowText.ForeColor = UI.Warn; lowText.Font = UI.F(8.5f, FontStyle.Bold); lowText.BackColor = UI.WarnBg;
@@ -810,7 +810,7 @@ namespace LorraVel.AI {
 
             string path = Connect.Host == "excel" ? "excel/" : "word/";
             bool worked = false;          // did tools make changes on the sheet? (read-only tools don't count)
-            bool styled = false;           // Word: retry once if the AI answered in text instead of writing
+            bool retried = false;          // Word: retry once if the AI answered in text instead of writing
             try {
                 var blocks = await DocBlocks();
                 var content = new List<object>(blocks);
@@ -885,11 +885,11 @@ namespace LorraVel.AI {
                         SetStatus("Working: " + what);
                         try {
                             // Read results are capped (a whole workbook is often 100k+ characters).
-                            string text2 = Json.Ser(Tools.Run(name, input));
+                            string output = Json.Ser(Tools.Run(name, input));
                             // The cap is 24,000 characters per tool result. A longer result keeps
                             // its first 24,000 characters plus a note asking for smaller reads.
-                            if (text2.Length > 24000) text2 = text2.Substring(0, 24000) + "… (cut: read smaller parts)";
-                            results.Add(Result(id, text2, false));
+                            if (output.Length > 24000) output = output.Substring(0, 24000) + "… (cut: read smaller parts)";
+                            results.Add(Result(id, output, false));
                             // Tools whose names start with read_, get_ or list_, and
                             // check_workbook, do not set worked. This flag decides both the Word
                             // retry and whether the user turn is rolled back after an error.
@@ -915,9 +915,9 @@ namespace LorraVel.AI {
                         int said = 0;
                         foreach (var o in answer) { var b = o as Dictionary<string, object>; if (b != null && Json.Str(b, "type") == "text") said += (Json.Str(b, "text") ?? "").Length; }
                         // The 500-character count covers the text blocks of this answer only.
-                        // styled makes sure the retry happens at most once per Send.
-                        if (Connect.Host == "word" && !worked && !styled && said > 500) {
-                            styled = true;
+                        // retried makes sure the retry happens at most once per Send.
+                        if (Connect.Host == "word" && !worked && !retried && said > 500) {
+                            retried = true;
                             chat.Add(ChatView.Kind.Step, "•  writing it into the document…");
                             messages.Add(Msg("user", new[] { Txt("Write that into a Word document now with the tools, section by section (new_document first if the open document holds other content). Do not ask; reply afterwards with a short summary only.") }));
                         } else break;
@@ -995,25 +995,25 @@ namespace LorraVel.AI {
             SetStatus("Reading the email…");
             try {
                 bool composing;
-                dynamic windowRef = Mail.Current(out composing);
+                dynamic item = Mail.Current(out composing);
                 var body = new Dictionary<string, object> { { "instruction", text }, { "date", DateTime.Now.ToString("yyyy-MM-dd") }, { "client", "outlook-addin" }, { "model", Settings.Model } };
-                if (windowRef == null) body["mode"] = "home";
+                if (item == null) body["mode"] = "home";
                 else if (composing) {
                     body["mode"] = "compose";
-                    Dictionary<string, object> current = Mail.Describe(windowRef);   // "To" and "Subject" so far
+                    Dictionary<string, object> current = Mail.Describe(item);   // "To" and "Subject" so far
                     body["draft"] = new Dictionary<string, object> { { "to", current["to"] }, { "subject", current["subject"] } };
                 } else {
                     body["mode"] = "message";
-                    body["email"] = Mail.Describe(windowRef);
+                    body["email"] = Mail.Describe(item);
                     var thread = new List<object>();
                     try {
-                        dynamic table = windowRef.GetConversation().GetTable();
+                        dynamic table = item.GetConversation().GetTable();
                         // At most 12 conversation items are read, and the current email is
                         // skipped.
                         while (!(bool)table.EndOfTable && thread.Count < 12) {
                             dynamic row = table.GetNextRow();
                             dynamic it = Connect.App.Session.GetItemFromID((string)row.Item("EntryID"));
-                            if ((string)it.EntryID != (string)windowRef.EntryID) {
+                            if ((string)it.EntryID != (string)item.EntryID) {
                                 if ((int)it.Class == 43) thread.Add(Mail.Describe(it));
                             }
                         }
@@ -1035,13 +1035,12 @@ namespace LorraVel.AI {
                 if (kind != "none" && !string.IsNullOrEmpty(draft)) {
                     string label;
                     if (composing) label = "Insert into my email";
-                    else label = windowRef != null && kind != "new" ? (kind == "reply_all" ? "Create reply-all draft" : "Create reply draft") : "Open as new email";
+                    else label = item != null && kind != "new" ? (kind == "reply_all" ? "Create reply-all draft" : "Create reply draft") : "Open as new email";
                     var act = new Pill(label, true);
-                    dynamic target = windowRef;
                     act.Click += (s, e) => {
                         try {
-                            if (composing) Mail.PutOnTop(target, draft);
-                            else if (target != null && kind != "new") Mail.Reply(target, kind, draft);
+                            if (composing) Mail.PutOnTop(item, draft);
+                            else if (item != null && kind != "new") Mail.Reply(item, kind, draft);
                             else Mail.New(Json.Str(j, "draft_subject"), draft);
                             act.Enabled = false; act.Text = "Done ✓";
                         } catch (Exception ex) { chat.Add(ChatView.Kind.Error, "Outlook said: " + ex.Message); }

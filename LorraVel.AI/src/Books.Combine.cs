@@ -28,9 +28,9 @@ namespace LorraVel.AI
             var only = Json.Str(a, "sheet");
             var done = new List<object>();
             var errs = new List<object>();
-            bool au = true;
+            bool screenUpdating = true;
             // The current setting is kept so each file's finally block can restore it.
-            try { au = (bool)App.ScreenUpdating; } catch { }
+            try { screenUpdating = (bool)App.ScreenUpdating; } catch { }
             dynamic target = null;
             int row = 1;
             List<string> columns = null;
@@ -59,12 +59,12 @@ namespace LorraVel.AI
                 fi++;
                 try { App.StatusBar = "LorraVel AI: combining " + fi + " of " + files.Count + " · " + Path.GetFileName(path); } catch { }
                 dynamic wb = null;
-                bool was = false;
+                bool cached = false;
                 try
                 {
                     App.ScreenUpdating = false;
-                    try { wb = Find(path); was = false; } catch { throw; }
-                    was = opened.ContainsKey(path);
+                    wb = Find(path);
+                    cached = opened.ContainsKey(path);
                     var stem = Path.GetFileNameWithoutExtension(path);
                     if (mode == "stack")
                     {
@@ -77,14 +77,14 @@ namespace LorraVel.AI
                         {
                             var g = new object[1, 1]; g[0, 0] = vals; vals = g;
                         }
-                        var a2 = (object[,])vals;
-                        int c0 = a2.GetLowerBound(0), c1 = a2.GetUpperBound(0);
-                        int d0 = a2.GetLowerBound(1), d1 = a2.GetUpperBound(1);
+                        var table = (object[,])vals;
+                        int firstRow = table.GetLowerBound(0), lastRow = table.GetUpperBound(0);
+                        int firstColumn = table.GetLowerBound(1), lastColumn = table.GetUpperBound(1);
                         var mine = new List<string>();
-                        for (int c = d0; c <= d1; c++)
-                            mine.Add(headerRows > 0 && c0 + headerRows - 1 <= c1
-                                     ? Convert.ToString(a2[c0 + headerRows - 1, c]).Trim()
-                                     : ("Column " + (c - d0 + 1)));
+                        for (int c = firstColumn; c <= lastColumn; c++)
+                            mine.Add(headerRows > 0 && firstRow + headerRows - 1 <= lastRow
+                                     ? Convert.ToString(table[firstRow + headerRows - 1, c]).Trim()
+                                     : ("Column " + (c - firstColumn + 1)));
                         if (columns == null)
                         {
                             // first file defines the unified columns
@@ -119,16 +119,16 @@ namespace LorraVel.AI
                         int w = columns.Count + (srcCol ? 1 : 0);
                         int rows = 0;
                         var block = new List<object[]>();
-                        for (int rr = c0 + headerRows; rr <= c1; rr++)
+                        for (int rr = firstRow + headerRows; rr <= lastRow; rr++)
                         {
                             var outRow = new object[w];
                             bool any = false;
                             if (srcCol) outRow[0] = stem;
-                            for (int cc = d0; cc <= d1; cc++)
+                            for (int cc = firstColumn; cc <= lastColumn; cc++)
                             {
-                                var cell = a2[rr, cc];
+                                var cell = table[rr, cc];
                                 if (cell != null && Convert.ToString(cell).Trim().Length > 0) any = true;
-                                outRow[map[cc - d0] + (srcCol ? 1 : 0)] = cell;
+                                outRow[map[cc - firstColumn] + (srcCol ? 1 : 0)] = cell;
                             }
                             // Rows whose cells are all null or whitespace are dropped, so they add
                             // nothing to the row count.
@@ -183,10 +183,10 @@ namespace LorraVel.AI
                 {
                     // A workbook is closed without saving only when its path is in opened, and it
                     // is then removed from that map.
-                    if (wb != null && was) { try { wb.Close(false); } catch { } opened.Remove(path); }
+                    if (wb != null && cached) { try { wb.Close(false); } catch { } opened.Remove(path); }
                     try { book.Activate(); } catch { }
                     // Screen updating is restored after every file, even a failed one.
-                    App.ScreenUpdating = au;
+                    App.ScreenUpdating = screenUpdating;
                     if (Settings.Live)
                     {
                         try

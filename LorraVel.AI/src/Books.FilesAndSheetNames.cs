@@ -26,9 +26,9 @@ namespace LorraVel.AI {
         /// workbook never scans itself) and Excel lock files.
         /// </summary>
         static List<string> FilesFrom(Dictionary<string, object> a, object target) {
-            var outL = new List<string>();
+            var paths = new List<string>();
             var fl = Json.List(a, "files");
-            if (fl != null) foreach (var f in fl) if (f != null) outL.Add(Convert.ToString(f));
+            if (fl != null) foreach (var f in fl) if (f != null) paths.Add(Convert.ToString(f));
 
             var folder = Json.Str(a, "folder");
             if (!string.IsNullOrEmpty(folder)) {
@@ -40,11 +40,11 @@ namespace LorraVel.AI {
                     var rx = new Regex("^" + Regex.Escape(pat).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
                     cand = cand.Where(f => rx.IsMatch(Path.GetFileName(f)));
                 }
-                outL.AddRange(cand.OrderBy(f => f));
+                paths.AddRange(cand.OrderBy(f => f));
             }
 
             string self = ""; try { self = (string)((dynamic)target).FullName; } catch { }
-            return outL.Where(f => !Path.GetFileName(f).StartsWith("~$") && !Same(f, self))
+            return paths.Where(f => !Path.GetFileName(f).StartsWith("~$") && !Same(f, self))
                        .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
     }

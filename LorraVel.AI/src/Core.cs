@@ -25,14 +25,14 @@ namespace LorraVel.AI
     /// <summary>Dictionaries and arrays from JSON text.</summary>
     internal static class Json
     {
-        static JavaScriptSerializer js()
+        static JavaScriptSerializer Serializer()
         {
             // Raises the serializer's default length and depth limits so large tool payloads are
             // not refused.
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 400 };
         }
-        public static string Ser(object o) { return js().Serialize(o); }
-        public static object Parse(string s) { return js().DeserializeObject(s); }
+        public static string Ser(object o) { return Serializer().Serialize(o); }
+        public static object Parse(string s) { return Serializer().DeserializeObject(s); }
         /// <summary>
         /// Null, empty, or non-object JSON such as an array gives an empty dictionary; invalid JSON
         /// still throws.

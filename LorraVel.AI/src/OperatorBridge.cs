@@ -167,9 +167,9 @@ namespace LorraVel.AI
             Size = new Size(640, 44);
             Font = UI.F(9f);
 
-            var dot = new Label { Text = "LorraVel Operator", ForeColor = Color.White,
-                                  Font = UI.F(9f, FontStyle.Bold), AutoSize = true,
-                                  Location = new Point(12, 13), BackColor = soft };
+            var title = new Label { Text = "LorraVel Operator", ForeColor = Color.White,
+                                    Font = UI.F(9f, FontStyle.Bold), AutoSize = true,
+                                    Location = new Point(12, 13), BackColor = soft };
             status.ForeColor = Color.FromArgb(232, 224, 246);
             status.BackColor = soft;
             status.AutoEllipsis = true;
@@ -209,7 +209,7 @@ namespace LorraVel.AI
                 if (!string.IsNullOrEmpty(t) && Note != null) Note(t);
             };
 
-            Controls.AddRange(new Control[] { dot, status, stop, pause, info, panel });
+            Controls.AddRange(new Control[] { title, status, stop, pause, info, panel });
             var wa = Screen.PrimaryScreen.WorkingArea;
             // Placed at the bottom-right of the primary screen's working area, 12px in from both
             // edges.

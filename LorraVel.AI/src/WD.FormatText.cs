@@ -15,13 +15,13 @@ static partial class WD
         List<object> rs = new List<object>();
         if (Json.Has(a, "find"))
         {
-            dynamic c0 = doc.Content, f = c0.Find;
+            dynamic content = doc.Content, f = content.Find;
             f.Text = Json.Str(a, "find");
             f.MatchCase = true; f.Forward = true; f.Wrap = 0;
-            // Each match is copied into a new range before Collapse(0) moves c0 past it, so the
+            // Each match is copied into a new range before Collapse(0) moves content past it, so the
             // next Execute searches onward; Wrap 0 stops at the end instead of looping, and at
             // most 500 ranges are kept.
-            while ((bool)f.Execute() && rs.Count < 500) { object r = doc.Range((int)c0.Start, (int)c0.End); rs.Add(r); c0.Collapse(0); }
+            while ((bool)f.Execute() && rs.Count < 500) { object r = doc.Range((int)content.Start, (int)content.End); rs.Add(r); content.Collapse(0); }
         }
         else if (Json.Has(a, "start"))
         {

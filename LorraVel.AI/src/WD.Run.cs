@@ -20,11 +20,11 @@ namespace LorraVel.AI
             switch (name)
             {
                 case "new_document":
-                    var doc2 = App.Documents.Add();
-                    try { doc2.Activate(); doc2.ActiveWindow.Activate(); } catch { }
+                    var created = App.Documents.Add();
+                    try { created.Activate(); created.ActiveWindow.Activate(); } catch { }
                     return new Dictionary<string, object>
                     {
-                        { "document", (string)doc2.Name },
+                        { "document", (string)created.Name },
                         { "note", "new blank document opened: all further tools work on it" }
                     };
                 case "get_document_overview": return Overview(doc);
@@ -126,21 +126,21 @@ namespace LorraVel.AI
                     var para = Para(doc, Json.Int(a, "index", -1));
                     // MoveEnd with unit 1 (character) and -1 leaves the paragraph mark out, so
                     // clearing the text keeps the paragraph and its position.
-                    var r3 = para.Range; r3.MoveEnd(1, -1);
-                    int start = (int)r3.Start;
-                    r3.Text = "";
+                    var range = para.Range; range.MoveEnd(1, -1);
+                    int start = (int)range.Start;
+                    range.Text = "";
                     Type(doc, start, Json.Str(a, "text") ?? "");
                     SetStyle(doc.Range(start, start), Json.Str(a, "style"));
                     return new Dictionary<string, object> { { "ok", true } };
                 case "delete_paragraphs":
                     {
-                        int st = Json.Int(a, "start", -1), cnt2 = Math.Max(1, Json.Int(a, "count", 1));
+                        int st = Json.Int(a, "start", -1), count = Math.Max(1, Json.Int(a, "count", 1));
                         var firstPara = Para(doc, st);
                         int total = (int)doc.Paragraphs.Count;
                         // The last index is clamped to the final paragraph, so a count running
                         // past the end deletes only what exists; the reported count reflects the
                         // clamp.
-                        int en = Math.Min(total - 1, st + cnt2 - 1);
+                        int en = Math.Min(total - 1, st + count - 1);
                         int s2 = (int)firstPara.Range.Start;
                         // Word paragraph indices are 1-based while tool indices are 0-based, hence
                         // en + 1.
@@ -196,12 +196,12 @@ namespace LorraVel.AI
                         // an adjacent table or text.
                         doc.Range(s, s).InsertParagraphBefore();
                         var t = doc.Tables.Add(doc.Range(s, s), rows.Count, cols);
-                        for (int R = 0; R < rows.Count; R++)
+                        for (int row = 0; row < rows.Count; row++)
                         {
-                            var line = rows[R] as System.Collections.IList ?? new System.Collections.ArrayList();
-                            for (int Cc = 0; Cc < cols; Cc++)
-                                t.Cell(R + 1, Cc + 1).Range.Text = Cc < line.Count && line[Cc] != null ? Convert.ToString(line[Cc]) : "";
-                            Show(doc, (int)t.Rows[R + 1].Range.End);
+                            var line = rows[row] as System.Collections.IList ?? new System.Collections.ArrayList();
+                            for (int column = 0; column < cols; column++)
+                                t.Cell(row + 1, column + 1).Range.Text = column < line.Count && line[column] != null ? Convert.ToString(line[column]) : "";
+                            Show(doc, (int)t.Rows[row + 1].Range.End);
                         }
                         t.Borders.Enable = true;
                         // The header row is styled unless header is explicitly false.
@@ -218,11 +218,11 @@ namespace LorraVel.AI
                     }
                 case "add_comment":
                     var cr = doc.Content;
-                    var fr2 = cr.Find;
-                    fr2.Text = Json.Str(a, "find"); fr2.Forward = true; fr2.Wrap = 0;
+                    var finder = cr.Find;
+                    finder.Text = Json.Str(a, "find"); finder.Forward = true; finder.Wrap = 0;
                     // Find moves cr onto the match, so the comment is attached to the first
                     // occurrence only.
-                    if (!(bool)fr2.Execute()) return new Dictionary<string, object> { { "error", "text not found: " + Json.Str(a, "find") } };
+                    if (!(bool)finder.Execute()) return new Dictionary<string, object> { { "error", "text not found: " + Json.Str(a, "find") } };
                     doc.Comments.Add(cr, Json.Str(a, "comment"));
                     return new Dictionary<string, object> { { "ok", true } };
                 case "set_header_footer":

@@ -8,9 +8,9 @@ namespace LorraVel.AI {
         private static int Type(dynamic doc, int pos, string text) {
             if (!Settings.Live || text.Length == 0) {
                 doc.Range(pos, pos).InsertAfter(text);
-                int catId = pos + text.Length;
-                Show(doc, catId);
-                return catId;
+                int end = pos + text.Length;
+                Show(doc, end);
+                return end;
             }
             // Each match is one word with its trailing whitespace, or a whitespace-only run such
             // as leading spaces, so the pieces joined back give exactly the original text.
