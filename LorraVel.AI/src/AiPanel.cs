@@ -271,7 +271,7 @@ namespace LorraVel.AI {
                 try { e.Graphics.DrawIcon(Res.Icon(32), 12, 15); } catch { }
             };
             var brand = new Label { Text = "LorraVel AI", ForeColor = Color.White, Font = UI.F(12f, FontStyle.Bold), Left = 50, Top = 9, AutoSize = true, BackColor = Color.Transparent };
-            var host = new Label { Text = "for " + HostName, ForeColor = Color.FromArgb(201, 210, 227), Font = UI.F(8f), AutoSize = true, BackColor = Color.Transparent, Left = 52 + System.Windows.Forms.TextRenderer.MeasureText(brand.Text, brand.Font).Width, Top = 14 };
+            var host = new Label { Text = "for " + HostName, ForeColor = Color.FromArgb(201, 210, 227), Font = UI.F(8f), AutoSize = true, BackColor = Color.Transparent, Left = 52 + TextRenderer.MeasureText(brand.Text, brand.Font).Width, Top = 14 };
             balance.ForeColor = Color.FromArgb(201, 210, 227);
             balance.Left = 51; balance.Top = 36; balance.AutoSize = true; balance.BackColor = Color.Transparent;
             balance.Text = "Checking your licence…";
@@ -524,12 +524,11 @@ namespace LorraVel.AI {
                 .OrderBy(f => f).ToList();
             // Only the top folder is searched. Files are sorted by path, with up to 300 workbooks
             // first and then up to 30 other files. Office "~$" lock files are left out.
-            return all.Where(Docs.Workbook).Take(300).Concat(all.Where(f => !Docs.Workbook(f)).Take(30)).ToArray();
+            return all.Where(Docs.Workbook).Take(Docs.MaxWorkbooks).Concat(all.Where(f => !Docs.Workbook(f)).Take(Docs.MaxFolder)).ToArray();
         }
 
         void AddPaths(IEnumerable<string> paths) {
-            foreach (var p0 in paths) {
-                string p = p0;
+            foreach (var p in paths) {
                 // A dropped folder adds its supported files, using the same limits as + Folder.
                 if (Directory.Exists(p)) { AddPaths(FolderFiles(p)); continue; }
                 if (!Docs.Supported(p)) { chat.Add(ChatView.Kind.Error, Path.GetFileName(p) + ": this kind of file cannot be read. Use PDF, Word (.docx), Excel (.xlsx), text or pictures."); continue; }
@@ -563,7 +562,6 @@ namespace LorraVel.AI {
         }
 
         void AddChip(string p, ToolTip tip) {
-            string path = p;
             string ext = Path.GetExtension(p).ToLowerInvariant();
             // Any extension not matched here is labelled TXT.
             string tag = ext == ".pdf" ? "PDF" : ext.StartsWith(".doc") ? "W" : ext.StartsWith(".xls") ? "X" : ext == ".png" || ext.StartsWith(".jp") ? "IMG" : "TXT";
@@ -572,8 +570,8 @@ namespace LorraVel.AI {
             if (name.Length > 34) name = name.Substring(0, 31) + "…";
             var chip = new Pill(tag + "  " + name + "   ✕", false) { Fill = sentDocs.Contains(p) ? UI.Soft : Color.FromArgb(242, 244, 247), Fore = UI.Ink, Font = UI.F(8.5f) };
             chip.Fit();
-            tip.SetToolTip(chip, path + (sentDocs.Contains(p) ? "\n(already given to the AI in this job)" : "") + "\nClick to remove");
-            chip.Click += (s, e) => { docs.RemoveAll(x => string.Equals(x, path, StringComparison.OrdinalIgnoreCase)); sentDocs.Remove(path); Docs.Save(docs); RenderDocs(); };
+            tip.SetToolTip(chip, p + (sentDocs.Contains(p) ? "\n(already given to the AI in this job)" : "") + "\nClick to remove");
+            chip.Click += (s, e) => { docs.RemoveAll(x => string.Equals(x, p, StringComparison.OrdinalIgnoreCase)); sentDocs.Remove(p); Docs.Save(docs); RenderDocs(); };
             docsFlow.Controls.Add(chip);
         }
 

@@ -22,7 +22,7 @@ namespace LorraVel.AI
             List<string> files = FilesFrom(a, book);
             if (files.Count == 0) throw new Exception("no workbooks to combine: give files (full paths) or a folder");
             // More than 300 files is refused before any workbook is touched.
-            if (files.Count > 300) throw new Exception(files.Count + " workbooks is too many at once: " +
+            if (files.Count > Docs.MaxWorkbooks) throw new Exception(files.Count + " workbooks is too many at once: " +
                                                        "combine at most 300 per step (use pattern or a smaller folder)");
             var mode = (Json.Str(a, "mode") ?? "sheets").ToLowerInvariant();
             var only = Json.Str(a, "sheet");

@@ -31,7 +31,7 @@ namespace LorraVel.AI
             string name = "";
             // If the host's name cannot be read, name stays empty and the host is taken as
             // "outlook".
-            try { name = (string)((dynamic)App).Name; } catch { }
+            try { name = (string)App.Name; } catch { }
             Host = name.IndexOf("Excel", StringComparison.OrdinalIgnoreCase) >= 0 ? "excel"
                  : name.IndexOf("Word", StringComparison.OrdinalIgnoreCase) >= 0 ? "word" : "outlook";
             // Exposes this object through the add-in's Object property, which the test entry
@@ -53,7 +53,7 @@ namespace LorraVel.AI
         /// Sends "refresh" only when the workbook is already open in Excel; it never opens the
         /// workbook itself.
         /// </summary>
-        static void TpRefresh() { if (Host != "excel" || !TpOpen()) return; try { ((dynamic)App).Run("'TenderPricer.xlam'!TP_Run", "refresh"); } catch { } }
+        static void TpRefresh() { if (Host != "excel" || !TpOpen()) return; try { App.Run("'TenderPricer.xlam'!TP_Run", "refresh"); } catch { } }
         public void OnBeginShutdown(ref Array custom) { }
 
         public string GetCustomUI(string RibbonID) { return RibbonBar.Xml(RibbonID); }
@@ -117,7 +117,7 @@ namespace LorraVel.AI
         static bool TpOpen()
         {
             // Any failure while listing workbooks, including no application, counts as not open.
-            try { foreach (dynamic wb in ((dynamic)Connect.App).Workbooks) if (string.Equals((string)wb.Name, "TenderPricer.xlam", StringComparison.OrdinalIgnoreCase)) return true; }
+            try { foreach (dynamic wb in App.Workbooks) if (string.Equals((string)wb.Name, "TenderPricer.xlam", StringComparison.OrdinalIgnoreCase)) return true; }
             catch { }
             return false;
         }
@@ -136,14 +136,14 @@ namespace LorraVel.AI
             if (!TpOpen())
             {
                 if (!File.Exists(TpAddIn)) reason = "Tender Pricer is not installed. Run the LorraVel setup again (www.lorravel.example/shop/).";
-                else try { ((dynamic)Connect.App).Workbooks.Open(TpAddIn); }
+                else try { App.Workbooks.Open(TpAddIn); }
                     catch (Exception e) { reason = "Tender Pricer could not be opened: " + e.Message.Split('\n')[0]; }
             }
             if (reason == null)
             {
                 // A false return means TP_Run did not recognise the action; any other return
                 // counts as success. A thrown call is read as a version without TP_Run.
-                try { object ok = ((dynamic)Connect.App).Run("'TenderPricer.xlam'!TP_Run", action); if (ok is bool && !(bool)ok) reason = "Tender Pricer does not know the action '" + action + "'. Please update it: run the LorraVel setup again."; }
+                try { object ok = App.Run("'TenderPricer.xlam'!TP_Run", action); if (ok is bool && !(bool)ok) reason = "Tender Pricer does not know the action '" + action + "'. Please update it: run the LorraVel setup again."; }
                 catch (Exception)
                 { reason = "Please update Tender Pricer: this version cannot be opened from the LorraVel AI tab. Run the LorraVel setup again (www.lorravel.example/shop/)."; }
             }
@@ -240,9 +240,8 @@ namespace LorraVel.AI
         // Writes a key into a test config file (never the real one) and returns what is there.
         public string KeyTest(string configPath, string key)
         {
-            string real = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorraVel Operator", "config.json");
             // Refuses the user's real operator config so a test cannot overwrite the live key.
-            if (configPath.Equals(real, StringComparison.OrdinalIgnoreCase)) return "ERROR use a test file";
+            if (configPath.Equals(Settings.OperatorConfig, StringComparison.OrdinalIgnoreCase)) return "ERROR use a test file";
             Settings.WriteOperatorKey(key, configPath);
             if (!File.Exists(configPath)) return "(no file)";
             return File.ReadAllText(configPath);

@@ -64,8 +64,7 @@ namespace LorraVel.AI
         {
             // Any process with this name counts as running, so one found here is never started
             // again, and a null return means nothing is wrong.
-            bool running = Process.GetProcessesByName("LorraVel-Operator").Length > 0;
-            if (running) return null;
+            if (Process.GetProcessesByName("LorraVel-Operator").Length > 0) return null;
             string exe = Connect.OperatorExe;
             if (!File.Exists(exe))
                 return "The LorraVel Operator is not installed. Run the LorraVel setup again (www.vendor.example/shop/).";

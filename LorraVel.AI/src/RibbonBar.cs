@@ -17,7 +17,7 @@ namespace LorraVel.AI {
         /// runs, so Show skips the repaint before then.
         /// </summary>
         private static object ribbon;                // Excel/Word Ribbon object
-        private static System.Windows.Forms.Control marshal; // for COM -> UI thread
+        private static Control marshal; // for COM -> UI thread
 
         internal static bool Low;    // balance nearly finished (for the tile)
         internal static bool NoKey;  // no key yet: the balance button opens it
@@ -277,7 +277,7 @@ namespace LorraVel.AI {
                 // Reading Handle forces the window to exist now, on this thread. Without it,
                 // BeginInvoke later has no handle to post to. If creation fails, marshal is null
                 // and balance updates are dropped.
-                var _h = marshal.Handle; // make sure it's created on this (UI) thread
+                _ = marshal.Handle; // make sure it's created on this (UI) thread
             } catch { marshal = null; }
             Refresh();
         }
@@ -387,7 +387,7 @@ namespace LorraVel.AI {
                     // The AI button: a round teal badge with "AI" and a sparkle
                     using (var p = UI.Round(new Rectangle(1, 1, 30, 30), 8))
                     using (var br = new Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 32, 32),
-                               Color.FromArgb(20, 143, 111), UI.Navy, 45f))
+                               AiCol[0], UI.Navy, 45f))
                         g.FillPath(br, p);
                     using (Font f = new Font("Segoe UI", 12, FontStyle.Bold, GraphicsUnit.Pixel))
                     using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) {
@@ -437,7 +437,7 @@ namespace LorraVel.AI {
                 // The balance tile turns amber when the balance is low or there is no key. Top up
                 // is always teal, and everything else uses its group colour.
                 Color fg = (id == "aqBal" && (Low || NoKey)) ? Color.FromArgb(194, 124, 14)
-                         : (id == "aqTop") ? Color.FromArgb(20, 143, 111) : cols[0];
+                         : (id == "aqTop") ? AiCol[0] : cols[0];
                 if (id == "aqTop") {
                     // A teal circle with a +
                     float sz = S - 2;

@@ -21,7 +21,7 @@ static partial class WD
             // Each match is copied into a new range before Collapse(0) moves content past it, so the
             // next Execute searches onward; Wrap 0 stops at the end instead of looping, and at
             // most 500 ranges are kept.
-            while ((bool)f.Execute() && rs.Count < 500) { object r = doc.Range((int)content.Start, (int)content.End); rs.Add(r); content.Collapse(0); }
+            while ((bool)f.Execute() && rs.Count < 500) { rs.Add(doc.Range((int)content.Start, (int)content.End)); content.Collapse(0); }
         }
         else if (Json.Has(a, "start"))
         {

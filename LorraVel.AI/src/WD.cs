@@ -12,8 +12,8 @@ namespace LorraVel.AI
             object d = null;
             // If reading ActiveDocument throws, as when no document is open, that is treated as
             // null and a new document is added.
-            try { d = ((dynamic)App).ActiveDocument; } catch { }
-            return d != null ? d : ((dynamic)App).Documents.Add();
+            try { d = App.ActiveDocument; } catch { }
+            return d != null ? d : App.Documents.Add();
         }
 
         // Word's built-in styles by name, with the WdBuiltinStyle ids that set them in any language.
